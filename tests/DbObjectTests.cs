@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using HX_DAL;
 using HX_IDAL;
@@ -23,6 +25,10 @@ public class DbObjectTests
     private static IDbObject Db(string kind, int read, int write) => kind == "ole"
         ? new OLEDBObject(ConnectionString(kind, read), ConnectionString(kind, write))
         : new SQLDBObject(ConnectionString(kind, read), ConnectionString(kind, write));
+
+    // Client sockets still connected to the stand-in: a connection that a call leaves open shows here.
+    private static int OpenConnections(TdsServer server) => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+        .Count(c => c.State == TcpState.Established && c.RemoteEndPoint.Port == server.Port);
 
     [Theory]
     [InlineData("sql")]
@@ -68,11 +74,15 @@ public class DbObjectTests
         Assert.Equal(3, set.Tables[0].Rows.Count);
         Assert.Equal(2, set.Tables[1].Rows.Count);
 
-        DataTable table = db.ExcuteDataTable("SELECT id, name, price FROM item ORDER BY id");
+        DataTable table = db.ExcuteDataTable("SELECT id, name, price, CASE WHEN id > 1 THEN id END AS later FROM item ORDER BY id");
         Assert.Equal(typeof(long), table.Columns["id"].DataType);
         Assert.Equal(typeof(double), table.Columns["price"].DataType);
         Assert.Equal(4.5, table.Rows[1]["price"]);
         Assert.Equal("pad", table.Rows[2]["name"]);
+        Assert.Equal(DBNull.Value, table.Rows[0]["later"]); // a NULL in a typed column
+        // A table that can't be built (two columns of one name) still closes its connection.
+        Assert.ThrowsAny<Exception>(() => db.ExcuteDataTable("SELECT id, id FROM item"));
+        Assert.Equal(0, OpenConnections(server));
 
         // A failing statement reaches the caller, and the next call still runs.
         Assert.ThrowsAny<DbException>(() => db.ExcuteReader("SELECT * FROM missing"));
@@ -88,7 +98,8 @@ public class DbObjectTests
         IDbObject db = Db(kind, server.Port, server.Port);
         db.ExecuteNonQuery("CREATE TABLE note (id int, body nvarchar(200))");
         db.ExecuteNonQuery("CREATE PROCEDURE add_note @id nvarchar(10), @body nvarchar(200) AS INSERT INTO note VALUES (@id, @body)");
-        db.ExecuteNonQuery("CREATE PROCEDURE get_notes @min nvarchar(10) AS SELECT id, body FROM note WHERE id >= @min ORDER BY id");
+        db.ExecuteNonQuery("CREATE PROCEDURE get_notes @min nvarchar(10) AS SELECT id, body, CASE WHEN id > 1 THEN id END AS later FROM note WHERE id >= @min ORDER BY id");
+        db.ExecuteNonQuery("CREATE PROCEDURE get_ids @min nvarchar(10) AS SELECT id, id FROM note WHERE id >= @min");
         string[] add = { "@id", "@body" }, get = { "@min" };
 
         Assert.Equal(1, db.ExecuteNonQuery("add_note", add, new[] { "1", "it's <b>--" }));
@@ -101,7 +112,11 @@ public class DbObjectTests
         Assert.Equal(new[] { stored, "plain" }, bodies);
         Assert.Equal(2L, db.ExcuteScalar("get_notes", get, new[] { "2" }));
         Assert.Equal(2, db.ExcuteDataSet("get_notes", get, new[] { "1" }).Tables[0].Rows.Count);
-        Assert.Equal(stored, db.ExcuteDataTable("get_notes", get, new[] { "1" }).Rows[0]["body"]);
+        DataTable table = db.ExcuteDataTable("get_notes", get, new[] { "1" });
+        Assert.Equal(stored, table.Rows[0]["body"]);
+        Assert.Equal(DBNull.Value, table.Rows[0]["later"]);
+        Assert.ThrowsAny<Exception>(() => db.ExcuteDataTable("get_ids", get, new[] { "1" }));
+        Assert.Equal(0, OpenConnections(server));
     }
 
     [Theory]

@@ -455,17 +455,20 @@ namespace HX_DAL
                     {
                         // Assigning text to a typed column relies on DataRow conversion; a value
                         // whose text will not convert throws.
-                        dr[i] = reader[i].ToString();
+                        dr[i] = reader.IsDBNull(i) && result.Columns[i].DataType != typeof(string)
+                            ? DBNull.Value : (object)reader[i].ToString();
                     }
                     result.Rows.Add(dr);
                     dr = null;
                 }
-                // Closing the reader also closes the connection; this runs only on success.
+                // Closing the reader also closes the connection, here on success and in the catch
+                // on failure.
                 reader.Close();
                 return result;
             }
             catch (Exception e)
             {
+                reader.Close();
                 throw new Exception(e.Message, e);
             }
         }
@@ -498,7 +501,8 @@ namespace HX_DAL
                     DataRow dr = result.NewRow();
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        dr[i] = reader[i].ToString();
+                        dr[i] = reader.IsDBNull(i) && result.Columns[i].DataType != typeof(string)
+                            ? DBNull.Value : (object)reader[i].ToString();
                     }
                     result.Rows.Add(dr);
                     dr = null;
@@ -508,6 +512,8 @@ namespace HX_DAL
             }
             catch (Exception e)
             {
+                if (reader != null)
+                    reader.Close();
                 throw new Exception(e.Message, e);
             }
         }

@@ -463,21 +463,23 @@ namespace HX_DAL
                     DataRow dr = result.NewRow();
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        // Every cell is stored as ToString(), so DBNull becomes an empty string
-                        // and values rely on the column accepting that text, for example "12" into
-                        // an Int32 column.
-                        dr[i] = reader[i].ToString();
+                        // Every cell is stored as ToString(), and values rely on the column accepting
+                        // that text, for example "12" into an Int32 column; DBNull becomes an empty
+                        // string in a string column and stays DBNull in a typed one.
+                        dr[i] = reader.IsDBNull(i) && result.Columns[i].DataType != typeof(string)
+                            ? System.DBNull.Value : (object)reader[i].ToString();
                     }
                     result.Rows.Add(dr);
                     dr = null;
                 }
-                // The reader is closed only on success, which also closes its connection through
-                // CloseConnection.
+                // Closing the reader also closes its connection through CloseConnection, on
+                // success here and on failure in the catch.
                 reader.Close();
                 return result;
             }
             catch (System.Exception e)
             {
+                reader.Close();
                 throw new System.Exception(e.Message, e);
             }
         }
@@ -509,7 +511,8 @@ namespace HX_DAL
                     DataRow dr = result.NewRow();
                     for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        dr[i] = reader[i].ToString();
+                        dr[i] = reader.IsDBNull(i) && result.Columns[i].DataType != typeof(string)
+                            ? System.DBNull.Value : (object)reader[i].ToString();
                     }
                     result.Rows.Add(dr);
                     dr = null;
@@ -519,6 +522,8 @@ namespace HX_DAL
             }
             catch (System.Exception e)
             {
+                if (reader != null)
+                    reader.Close();
                 throw new System.Exception(e.Message, e);
             }
         }

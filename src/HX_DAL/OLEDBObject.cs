@@ -184,8 +184,7 @@ namespace HX_DAL
         {
             object result;
             OleDbCommand cmd = new OleDbCommand();
-            OleDbConnection conn = new OleDbConnection(read);
-            cmd.Connection = conn;
+            cmd.Connection = new OleDbConnection(read);
             try
             {
                 cmd.CommandText = cmdtext;
@@ -212,8 +211,7 @@ namespace HX_DAL
         {
             object result;
             OleDbCommand cmd = new OleDbCommand();
-            OleDbConnection conn = new OleDbConnection(read);
-            cmd.Connection = conn;
+            cmd.Connection = new OleDbConnection(read);
             // A mismatch returns null with no connection opened.
             if (!this.giveCmdValue(cmd, procedure, p, s))
                 return null;
@@ -271,9 +269,7 @@ namespace HX_DAL
         {
             DataSet result = new DataSet();
             OleDbCommand cmd = new OleDbCommand();
-            OleDbConnection conn = new OleDbConnection(read);
-            cmd.Connection = conn;
-            cmd.Connection = conn;
+            cmd.Connection = new OleDbConnection(read);
             try
             {
                 // A mismatch returns null, and finally still clears parameters and closes the

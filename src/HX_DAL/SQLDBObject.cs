@@ -79,8 +79,7 @@ namespace HX_DAL
             var sqlcmd = new SqlCommand();
             try
             {
-                SqlConnection conn = new SqlConnection(read);
-                sqlcmd.Connection = conn;
+                sqlcmd.Connection = new SqlConnection(read);
                 sqlcmd.CommandText = cmdtext;
                 sqlcmd.CommandType = CommandType.Text;
                 sqlcmd.Connection.Open();
